@@ -177,7 +177,7 @@ namespace SimpleWebServer
 			try
 			{
 				Thread.Sleep(1000);
-				Process.Start("http://localhost:8888");
+				Process.Start(new ProcessStartInfo("http://localhost:8888") { UseShellExecute = true });
 			}
 			catch
 			{
