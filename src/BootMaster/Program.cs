@@ -605,6 +605,7 @@ namespace SimpleWebServer
 								req[1] = 6;
 								Console.WriteLine(String.Format("Socket {0} CRC error {1} != {2}", UartState.so.connection, crcstring, trans_crcstring));
 							}
+							Send_Uart(req, 0, 4);
 						}
 						if (UartState.so.uart_command == 2)
 						{

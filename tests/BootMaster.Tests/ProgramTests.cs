@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,6 +19,7 @@ namespace BootMaster.Tests
 	public class ProgramTests : IDisposable
 	{
 		static string Master = Path.Combine(AppContext.BaseDirectory, "dSCRmaster");
+		static string Plug = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/device/plug"));
 		static HttpClient Http = new HttpClient();
 		List<Process> started = new List<Process>();
 		StringBuilder output = new StringBuilder();
@@ -32,9 +36,24 @@ namespace BootMaster.Tests
 			return process;
 		}
 
+		// Starts dSCRmaster with the board plugged in, once the board answers
+		void StartPlugged()
+		{
+			Start(Plug, Master);
+			for (int i = 0; i < 100 && !Get("/").IsSuccessStatusCode; i++)
+				Thread.Sleep(100);
+		}
+
 		string Output
 		{
 			get { lock (output) return output.ToString(); }
+		}
+
+		void WaitFor(string text)
+		{
+			for (int i = 0; i < 100 && !Output.Contains(text); i++)
+				Thread.Sleep(100);
+			Assert.Contains(text, Output);
 		}
 
 		// Retried while the program's listener is not up yet
@@ -91,6 +110,49 @@ namespace BootMaster.Tests
 			master.WaitForExit();
 			Assert.Equal(1, master.ExitCode);
 			Assert.Contains("Browser closed", Output);
+		}
+
+		[Fact]
+		public async Task GetReachesTheBoardAndItsDataIsAcked()
+		{
+			StartPlugged();
+			Assert.Contains("GET /relay/path?x=1,", await Get("/relay/path?x=1").Content.ReadAsStringAsync());
+			WaitFor("board: got 05 ack");
+		}
+
+		[Fact]
+		public async Task PostBodyOfSeveralChunksReachesTheBoardWhole()
+		{
+			StartPlugged();
+			HttpResponseMessage response = await Http.PostAsync("http://127.0.0.1:8888/form", new StringContent(new string('x', 1600)));
+			Assert.Contains("POST /form, 1600 bytes of body", await response.Content.ReadAsStringAsync());
+		}
+
+		[Fact]
+		public void BrowserClosingBeforeItSendsMakesTheProgramSendClose()
+		{
+			StartPlugged();
+			new TcpClient("127.0.0.1", 8888).Close();
+			WaitFor("board: got 03 close");
+		}
+
+		[Fact]
+		public void EncodingAvoidsFrameBytesAndDecodesBackAndCrcIsCrc16()
+		{
+			Type program = Assembly.Load("dSCRmaster").GetType("SimpleWebServer.Program");
+			MethodInfo encode = program.GetMethod("Encode45b", BindingFlags.NonPublic | BindingFlags.Static);
+			MethodInfo decode = program.GetMethod("Decode4b5", BindingFlags.NonPublic | BindingFlags.Static);
+			byte[] sample = { 0x84, 0x1B, 0x0A, 0x97, 0x0D, 0x04, 0x17, 0x9B, 0xFF };
+			for (int length = 1; length <= sample.Length; length++)
+			{
+				byte[] input = sample.Take(length).ToArray();
+				byte[] data = (byte[])encode.Invoke(null, new object[] { input });
+				Assert.DoesNotContain(data, b => b == 0x04 || b == 0x0A || b == 0x0D || b == 0x17 || b > 0x7F);
+				Assert.Equal(length, decode.Invoke(null, new object[] { data, data.Length }));
+				Assert.Equal(input, data.Take(length));
+			}
+			object crc = program.GetField("crc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Assert.Equal(0x4B37, crc.GetType().GetMethod("crc16").Invoke(crc, new object[] { Encoding.ASCII.GetBytes("123456789") }));
 		}
 	}
 }
