@@ -145,8 +145,15 @@ namespace SimpleWebServer
 								Serial.WriteTimeout = 10000;
 								Serial.DataReceived += SerialReceivedHandler;
 								Thread.Sleep(1000);
-								Serial.Open();
-								UartState.opened = true;
+								try
+								{
+									Serial.Open();
+									UartState.opened = true;
+								}
+								catch
+								{
+									Console.WriteLine("Unable to open " + comPort);
+								}
 							}
 						}
 						if (UartState != null)
@@ -197,8 +204,13 @@ namespace SimpleWebServer
 					{
 						StateObject so = new StateObject();
 						so.workSocket = client;
-						ConnectionsList.Add(so);
-						so.connection = ConnectionsList.Count + conn + 32;
+						lock (ConnectionsList)
+						{
+							ConnectionsList.Add(so);
+							so.connection = ConnectionsList.Count + conn + 32;
+							while (ConnectionsList.Exists(other => other != so && other.connection == so.connection))
+								so.connection++;
+						}
 						Console.WriteLine(String.Format("Connection {0} accepted, total connections {1}", so.connection, ConnectionsList.Count));
 						if (UartState.opened)
 						{
@@ -214,13 +226,16 @@ namespace SimpleWebServer
 						{
 						}
 						client.Close();
-						if (so != null)
+						lock (ConnectionsList)
 						{
-							ConnectionsList.Remove(so);
-							Console.WriteLine(String.Format("Socket {0} closed, total connections {1}", so.connection, ConnectionsList.Count));
+							if (so != null)
+							{
+								ConnectionsList.Remove(so);
+								Console.WriteLine(String.Format("Socket {0} closed, total connections {1}", so.connection, ConnectionsList.Count));
+							}
+							conn++;
+							if (conn > 85) conn = 0;
 						}
-						conn++;
-						if (conn > 85) conn = 0;
 					}
 					));
 
@@ -231,20 +246,23 @@ namespace SimpleWebServer
 
 		static void Send_Uart(byte[] dat, int start, int len)	// Send data to Uart
 		{
-			try
-			{
-				Serial.Write(dat, start, len);
-			}
-			catch
+			lock (UartState)
 			{
 				try
 				{
-					Serial.Close();
+					Serial.Write(dat, start, len);
 				}
 				catch
 				{
+					try
+					{
+						Serial.Close();
+					}
+					catch
+					{
+					}
+					UartState.opened = false;
 				}
-				UartState.opened = false;
 			}
 		}
 
@@ -551,14 +569,17 @@ namespace SimpleWebServer
 					{
 						UartState.uart_idx = 2;
 						UartState.socket = ch[i];
-						foreach (StateObject so in ConnectionsList)
+						lock (ConnectionsList)
 						{
-							if (so != null && so.connection == UartState.socket)
+							foreach (StateObject so in ConnectionsList)
 							{
-								so.uart_idx = -1;
-									so.uart_command = UartState.uart_byte;
-								UartState.so = so;
-								break;
+								if (so != null && so.connection == UartState.socket)
+								{
+									so.uart_idx = -1;
+										so.uart_command = UartState.uart_byte;
+									UartState.so = so;
+									break;
+								}
 							}
 						}
 					}

@@ -36,10 +36,10 @@ namespace BootMaster.Tests
 			return process;
 		}
 
-		// Starts dSCRmaster with the board plugged in, once the board answers
-		void StartPlugged()
+		// Starts dSCRmaster (or a command that starts it) with the board plugged in, once the board answers
+		void StartPlugged(string command = null)
 		{
-			Start(Plug, Master);
+			Start(Plug, command ?? Master);
 			for (int i = 0; i < 100 && !Get("/").IsSuccessStatusCode; i++)
 				Thread.Sleep(100);
 		}
@@ -118,6 +118,22 @@ namespace BootMaster.Tests
 			StartPlugged();
 			Assert.Contains("GET /relay/path?x=1,", await Get("/relay/path?x=1").Content.ReadAsStringAsync());
 			WaitFor("board: got 05 ack");
+		}
+
+		[Fact]
+		public void PortThatFailsToOpenIsTriedAgain()
+		{
+			StartPlugged("sh -c \"board=$(readlink /dev/ttyACM0); ln -sfn /dev/null /dev/ttyACM0; " + Master + " & sleep 3; ln -sfn $board /dev/ttyACM0; wait\"");
+			Assert.True(Get("/").IsSuccessStatusCode);
+		}
+
+		[Fact]
+		public async Task ConnectionLeftOpenKeepsItsIdWhenTheCounterWraps()
+		{
+			StartPlugged();
+			using TcpClient idle = new TcpClient("127.0.0.1", 8888);
+			for (int i = 0; i < 90; i++)
+				Assert.Contains("GET /" + i + ",", await Http.GetStringAsync("http://127.0.0.1:8888/" + i).WaitAsync(TimeSpan.FromSeconds(10)));
 		}
 
 		[Fact]
