@@ -123,6 +123,7 @@ namespace BootMaster.Tests
 		[Fact]
 		public void PortThatFailsToOpenIsTriedAgain()
 		{
+			// The board's port is listed, but for its first 3 seconds it points at /dev/null, which no serial port opens
 			StartPlugged("sh -c \"board=$(readlink /dev/ttyACM0); ln -sfn /dev/null /dev/ttyACM0; " + Master + " & sleep 3; ln -sfn $board /dev/ttyACM0; wait\"");
 			Assert.True(Get("/").IsSuccessStatusCode);
 		}
