@@ -130,54 +130,49 @@ namespace SimpleWebServer
 
 			Thread request_thread = new Thread(new ThreadStart(delegate
 			{
+				while (true)
 				{
-					while (true)
+					if (!UartState.opened)
 					{
-						if (!UartState.opened)
+						string comPort = GetStmSerialPort();
+						if (comPort != null)
 						{
-							string comPort = GetStmSerialPort();
-							if (comPort != null)
-							{
-								Console.WriteLine("Device found on " + comPort);
-								Serial = new SerialPort(comPort, 115200, Parity.Even, 8, StopBits.Two);
-								Serial.Handshake = Handshake.None;
-								Serial.ReadTimeout = 20;
-								Serial.WriteTimeout = 10000;
-								Serial.DataReceived += SerialReceivedHandler;
-								Thread.Sleep(1000);
-								try
-								{
-									Serial.Open();
-									UartState.opened = true;
-								}
-								catch
-								{
-									Console.WriteLine("Unable to open " + comPort);
-								}
-							}
-						}
-						if (UartState != null)
-						{
-							if (UartState.request_count > 60)
-							{
-								Console.WriteLine("Browser closed");
-								try
-								{
-									Serial.Close();
-								}
-								catch
-								{
-								}
-								Environment.Exit(1);
-
-							}
-						}
-						{
+							Console.WriteLine("Device found on " + comPort);
+							Serial = new SerialPort(comPort, 115200, Parity.Even, 8, StopBits.Two);
+							Serial.Handshake = Handshake.None;
+							Serial.ReadTimeout = 20;
+							Serial.WriteTimeout = 10000;
+							Serial.DataReceived += SerialReceivedHandler;
 							Thread.Sleep(1000);
-							UartState.request_count++;
+							try
+							{
+								Serial.Open();
+								UartState.opened = true;
+							}
+							catch
+							{
+								Console.WriteLine("Unable to open " + comPort);
+							}
+						}
+					}
+					if (UartState != null)
+					{
+						if (UartState.request_count > 60)
+						{
+							Console.WriteLine("Browser closed");
+							try
+							{
+								Serial.Close();
+							}
+							catch
+							{
+							}
+							Environment.Exit(1);
 
 						}
 					}
+					Thread.Sleep(1000);
+					UartState.request_count++;
 				}
 			}));
 			request_thread.Start();
