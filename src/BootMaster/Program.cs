@@ -309,7 +309,7 @@ namespace SimpleWebServer
 				{
 					try
 					{
-						handler.BeginReceive(state.buffer, 0, StateObject.BUFFER_SIZE, SocketFlags.None, new AsyncCallback(Read_Callback), state);
+						handler.BeginReceive(state.buffer, 0, StateObject.BUFFER_SIZE, SocketFlags.None, Read_Callback, state);
 					}
 					catch
 					{
@@ -402,7 +402,6 @@ namespace SimpleWebServer
 
 			int DataIdx = 0;
 			byte[] EncodedData = new byte[Data.Length * 3 + 9];
-			DataIdx = 0;
 			int EncodedIdx = 0;
 
 			for (i = 0; i < Data.Length; i++)
@@ -483,8 +482,7 @@ namespace SimpleWebServer
 
 				if (i == 4)
 				{
-				 i = 0;
-					for (; i < 4; i++)
+					for (i = 0; i < 4; i++)
 					{
 						if ((Encoded[4] & (0x08 >> i))>0) 
 							Encoded[i] |= 0x80;
@@ -520,10 +518,7 @@ namespace SimpleWebServer
 
 			IEnumerable<string> usbPorts = from n in comports join p in usbDevices on n equals p["DeviceID"].ToString() select n + "$" + p["Caption"];
 
-			List<String> ports = usbPorts.ToList();
-
-
-			foreach (string s in ports)
+			foreach (string s in usbPorts)
 			{
 				if (s.Contains("STMicroelectronics Virtual COM Port"))
 					return s.Substring(0, s.IndexOf("$"));
