@@ -532,7 +532,7 @@ namespace SimpleWebServer
 
 			int i;
 			int total = sp.BytesToRead;
-			int chunk;
+			int crc_value;
 			byte[] ch = new byte[total];
 			sp.Read(ch, 0, total);
 			Console.WriteLine(String.Format("{0} bytes received from UART", total));
@@ -588,8 +588,8 @@ namespace SimpleWebServer
 						{
 							byte[] enc = new byte[UartState.so.uart_idx - 4];
 							Array.Copy(UartState.so.uart_buffer, enc, UartState.so.uart_idx - 4);
-							chunk = crc.crc16(enc);
-							string crcstring = chunk.ToString("X4");
+							crc_value = crc.crc16(enc);
+							string crcstring = crc_value.ToString("X4");
 
 							string trans_crcstring = Encoding.ASCII.GetString(UartState.so.uart_buffer, UartState.so.uart_idx - 4, 4);
 							byte[] req = new byte[4];
