@@ -547,15 +547,13 @@ namespace SimpleWebServer
 					UartState.so = null;
 				}
 				else
-										
 				{
 					if (UartState.uart_idx == 0)
 					{
 						UartState.uart_byte = ch[i];
 						UartState.uart_idx = 1;
 					}
-					else
-						if (UartState.uart_idx == 1)
+					else if (UartState.uart_idx == 1)
 					{
 						UartState.uart_idx = 2;
 						UartState.socket = ch[i];
@@ -566,7 +564,7 @@ namespace SimpleWebServer
 								if (so != null && so.connection == UartState.socket)
 								{
 									so.uart_idx = -1;
-										so.uart_command = UartState.uart_byte;
+									so.uart_command = UartState.uart_byte;
 									UartState.so = so;
 									break;
 								}
@@ -584,7 +582,7 @@ namespace SimpleWebServer
 
 					if (UartState.so != null)
 					{
-							if (UartState.so.uart_command == 0 && UartState.so.uart_idx >= 4 && UartState.so.uart_idx <= UartState.so.uart_buffer.Length)
+						if (UartState.so.uart_command == 0 && UartState.so.uart_idx >= 4 && UartState.so.uart_idx <= UartState.so.uart_buffer.Length)
 						{
 							byte[] enc = new byte[UartState.so.uart_idx - 4];
 							Array.Copy(UartState.so.uart_buffer, enc, UartState.so.uart_idx - 4);
